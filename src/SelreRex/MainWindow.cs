@@ -99,7 +99,8 @@ internal class MainWindow : Window
         DockPanel.SetDock(_noticeBar, Dock.Top);
         layout.Children.Add(header);
         layout.Children.Add(_noticeBar);
-        layout.Children.Add(_host);
+        // The main view is taller than the fixed window, so it scrolls to reach update and logout.
+        layout.Children.Add(new ScrollViewer { Content = _host });
         Content = layout;
         _host.Content = BuildBusyView("正在启动…");
         Opened += async (_, _) => await InitAsync();
