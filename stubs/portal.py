@@ -129,8 +129,9 @@ class Site(BaseHTTPRequestHandler):
                                     "url": "/downloads/" + name, "size": len(content),
                                     "sha256": hashlib.sha256(content).hexdigest(), "notes": update["notes"]})
         if url.path.startswith("/downloads/"):
+            version = data()["update"]["version"]
             for platform in ("windows", "macos", "linux"):
-                name, content = package(data()["update"]["version"], platform)
+                name, content = package(version, platform)
                 if url.path == "/downloads/" + name:
                     return self.reply(200, content, "application/octet-stream")
         self.reply(404, {"error": "not found"})

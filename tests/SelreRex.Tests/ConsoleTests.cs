@@ -11,6 +11,7 @@ public class ConsoleTests : HomeTest
     {
         private readonly Process _process;
         private readonly StringBuilder _output = new(), _errors = new();
+        private readonly Task _reading;
 
         public Cli(string home, bool terminal)
         {
@@ -21,8 +22,7 @@ public class ConsoleTests : HomeTest
             info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
             info.Environment["HOME"] = home;
             _process = Process.Start(info)!;
-            _ = Collect(_process.StandardOutput, _output);
-            _ = Collect(_process.StandardError, _errors);
+            _reading = Task.WhenAll(Collect(_process.StandardOutput, _output), Collect(_process.StandardError, _errors));
         }
 
         public string Output { get { lock (_output) return _output.ToString(); } }
@@ -47,7 +47,7 @@ public class ConsoleTests : HomeTest
             if (input.Length > 0) await _process.StandardInput.WriteAsync(input);
             _process.StandardInput.Close();
             await _process.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
-            await Task.Delay(100);
+            await _reading;
             return _process.ExitCode;
         }
     }

@@ -27,11 +27,11 @@ internal static class Portal
 
     public static async Task<string> Login()
     {
-        var response = await Http.PostAsJsonAsync("/api/v1/login", new { account = "demo", password = "demo-pass", remember = true });
-        return (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<Auth>())!.token;
+        var response = await Post("/api/v1/login", new { account = "demo", password = "demo-pass", remember = true });
+        return (await response.Content.ReadFromJsonAsync<Auth>())!.token;
     }
 
-    private static async Task Post(string path, object body) =>
+    private static async Task<HttpResponseMessage> Post(string path, object body) =>
         (await Http.PostAsJsonAsync(path, body)).EnsureSuccessStatusCode();
 }
 
