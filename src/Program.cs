@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Reflection;
@@ -19,15 +20,16 @@ try
     {
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         var check = await http.GetAsync("/api/v1/account");
-        // A rejected saved token is discarded and the session file is deleted. The code then falls
-        // through to the interactive login below.
-        if (!check.IsSuccessStatusCode)
+        // A rejected saved token (401 or 403) is discarded and the session file is deleted. The code
+        // then falls through to the interactive login below. Any other failure keeps the file, and
+        // the account call below reports it.
+        if (check.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
             token = "";
             http.DefaultRequestHeaders.Authorization = null;
             File.Delete(sessionFile);
         }
-        else Console.WriteLine("已恢复保存的登录状态。");
+        else if (check.IsSuccessStatusCode) Console.WriteLine("已恢复保存的登录状态。");
     }
     if (token.Length == 0)
     {

@@ -45,6 +45,7 @@ internal class MainWindow : Window
     private TextBlock? _mainStatus;
     private ToggleSwitch? _speedSwitch;
     private Button? _connectButton;
+    private Action<bool>? _setModeEnabled;
     private readonly Border _noticeBar;
     private readonly TextBlock _notice = new();
 
@@ -175,13 +176,14 @@ internal class MainWindow : Window
         try
         {
             _token = ReadFile(_sessionFile, "");
-            // A saved token is verified with a live account call. Any non-success status discards
-            // it and deletes the file so the login form appears.
+            // A saved token is verified with a live account call. A rejection (401 or 403) discards
+            // it and deletes the file so the login form appears. Any other failure keeps the file
+            // and reaches the catch below from AfterLoginAsync.
             if (_token.Length > 0)
             {
                 _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _token);
                 var check = await _http.GetAsync("/api/v1/account");
-                if (!check.IsSuccessStatusCode)
+                if (check.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
                 {
                     _token = "";
                     _http.DefaultRequestHeaders.Authorization = null;
@@ -197,8 +199,8 @@ internal class MainWindow : Window
         }
         catch (Exception ex)
         {
-            // A network exception during the check shows the login form with the error, but the
-            // saved token file is kept.
+            // A network exception, or a failed status other than a rejection, shows the login form
+            // with the error, but the saved token file is kept.
             ShowLogin(ex.Message);
         }
     }
@@ -303,6 +305,7 @@ internal class MainWindow : Window
         {
             StopCore();
             _connected = false;
+            _setModeEnabled?.Invoke(true);
         }
         if (_connectButton != null)
         {
@@ -362,6 +365,7 @@ internal class MainWindow : Window
                 {
                     StopCore();
                     _connected = false;
+                    _setModeEnabled?.Invoke(true);
                     if (_connectButton != null)
                     {
                         _connectButton.Content = "连 接";
@@ -599,6 +603,8 @@ internal class MainWindow : Window
             status.Text = "● 未连接";
             status.Foreground = B("#665f54");
         }
+        // Kept so that the account meter, when it stops the core, unlocks what connect locked.
+        _setModeEnabled = on => SetModeEnabled(smart, global, nodeBox, on);
         var connect = PrimaryButton("连 接");
         _connectButton = connect;
         connect.Click += async (_, _) =>
