@@ -54,10 +54,10 @@ try
             if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(sessionFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
     }
-    var account2 = await http.GetFromJsonAsync<AccountInfo>("/api/v1/account") ?? throw new Exception("账户信息无效");
+    var accountInfo = await http.GetFromJsonAsync<AccountInfo>("/api/v1/account") ?? throw new Exception("账户信息无效");
     // ends_at is Unix seconds and is shown in the machine's local time zone.
-    var ends = DateTimeOffset.FromUnixTimeSeconds(account2.EndsAt).ToLocalTime().ToString("yyyy-MM-dd HH:mm");
-    Console.WriteLine($"当前套餐：{account2.plan_name} · 有效期：{ends}（本机时间）");
+    var ends = DateTimeOffset.FromUnixTimeSeconds(accountInfo.EndsAt).ToLocalTime().ToString("yyyy-MM-dd HH:mm");
+    Console.WriteLine($"当前套餐：{accountInfo.plan_name} · 有效期：{ends}（本机时间）");
     var modeFile = Path.Combine(directory, "mode.txt");
     var mode = File.Exists(modeFile) ? (await File.ReadAllTextAsync(modeFile)).Trim() : "smart";
     Console.WriteLine("连接模式：\n  1. 智能加速（推荐）— 国内与局域网直连，其他流量走节点\n  2. 全局代理 — 所有公网流量走节点");

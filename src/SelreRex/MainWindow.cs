@@ -1021,15 +1021,14 @@ internal class MainWindow : Window
         _core = null;
         if (p == null) return;
         // 先发送 Ctrl+C，让 TUN 网卡与全局路由被原路拆除。
-        var broke = false;
-        // Tries a graceful stop first so the core can tear down its TUN adapter and routes. broke
-        // records whether that request was sent.
-        try { if (!p.HasExited) broke = WinConsole.SendBreak(); } catch { }
+        var breakSent = false;
+        // Tries a graceful stop first so the core can tear down its TUN adapter and routes.
+        try { if (!p.HasExited) breakSent = WinConsole.SendBreak(); } catch { }
         void Reap()
         {
             // 未能发送 Ctrl+C 或核心 4 秒内未退出时，结束整个进程树，
             // 不把特权 sing-box 子进程留在后台继续运行。
-            try { if (!broke || !p.WaitForExit(4000)) if (!p.HasExited) p.Kill(entireProcessTree: true); } catch { try { if (!p.HasExited) p.Kill(entireProcessTree: true); } catch { } }
+            try { if (!breakSent || !p.WaitForExit(4000)) if (!p.HasExited) p.Kill(entireProcessTree: true); } catch { try { if (!p.HasExited) p.Kill(entireProcessTree: true); } catch { } }
             try { p.Dispose(); } catch { }
         }
         // 退出程序时同步执行；正常断开则在后台等待
@@ -1213,9 +1212,9 @@ internal class MainWindow : Window
             }
             else
             {
-                var desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-                Directory.CreateDirectory(desktop);
-                var openPath = Path.Combine(desktop, Path.GetFileName(target));
+                var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                Directory.CreateDirectory(downloads);
+                var openPath = Path.Combine(downloads, Path.GetFileName(target));
                 File.Copy(target, openPath, overwrite: true);
                 var opener = OperatingSystem.IsMacOS() ? "open" : "xdg-open";
                 Process.Start(new ProcessStartInfo(opener, "\"" + openPath + "\"") { UseShellExecute = false });
