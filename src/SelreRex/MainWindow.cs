@@ -145,7 +145,7 @@ internal class MainWindow : Window
     {
         var body = new StackPanel { Spacing = 16 };
         foreach (var child in children) body.Children.Add(child);
-        var card = new Border
+        return new Border
         {
             Background = B("#fbfaf5"),
             BorderBrush = B("#c9c0ad"),
@@ -155,7 +155,6 @@ internal class MainWindow : Window
             Margin = new Avalonia.Thickness(24, 26, 24, 24),
             Child = body,
         };
-        return card;
     }
 
     private Control BuildBusyView(string text) => Card(new TextBlock
@@ -742,7 +741,7 @@ internal class MainWindow : Window
         var body = new StackPanel { Spacing = 3, Margin = new Avalonia.Thickness(2) };
         body.Children.Add(new TextBlock { Text = title, FontSize = 15, FontWeight = FontWeight.Bold });
         body.Children.Add(new TextBlock { Text = desc, FontSize = 10.5, Opacity = 0.75, TextWrapping = TextWrapping.Wrap });
-        var b = new Button
+        return new Button
         {
             Content = body,
             Margin = new Avalonia.Thickness(3),
@@ -754,7 +753,6 @@ internal class MainWindow : Window
             CornerRadius = new Avalonia.CornerRadius(3),
             BorderThickness = new Avalonia.Thickness(1),
         };
-        return b;
     }
 
     private void StyleChip(Button chip, bool active)
@@ -1170,9 +1168,8 @@ internal class MainWindow : Window
                 await input.CopyToAsync(output);
                 await output.FlushAsync();
             }
-            var fileInfo = new FileInfo(temp);
             // A size of 0 or less skips the length check. The hash check always runs.
-            if (info.size > 0 && fileInfo.Length != info.size)
+            if (info.size > 0 && new FileInfo(temp).Length != info.size)
                 throw new Exception("更新文件大小不匹配。");
             await using (var checkStream = File.OpenRead(temp))
             {
