@@ -77,7 +77,7 @@ internal class MainWindow : Window
         Height = 680;
         CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        Background = B("#f4f1e8");
+        Background = B(Brand.Bg);
         _mode = ReadFile(_modeFile, "smart");
         _route = ReadFile(_routeFile, "auto");
         _speedEnabled = ReadFile(_speedFile, "off") == "on";
@@ -119,13 +119,13 @@ internal class MainWindow : Window
             Width = 42,
             Height = 42,
             CornerRadius = new Avalonia.CornerRadius(21),
-            BorderBrush = B("#b7342b"),
+            BorderBrush = B(Brand.Mark),
             BorderThickness = new Avalonia.Thickness(2),
             VerticalAlignment = VerticalAlignment.Center,
             Child = new TextBlock
             {
                 Text = "精",
-                Foreground = B("#b7342b"),
+                Foreground = B(Brand.Mark),
                 FontSize = 20,
                 FontWeight = FontWeight.Bold,
                 HorizontalAlignment = HorizontalAlignment.Center,
@@ -138,7 +138,7 @@ internal class MainWindow : Window
         var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 12, Margin = new Avalonia.Thickness(22, 0) };
         row.Children.Add(mark);
         row.Children.Add(labels);
-        return new Border { Background = B("#101929"), Height = 78, Child = row };
+        return new Border { Background = B(Brand.HeaderBg), Height = 78, Child = row };
     }
 
     private Control Card(params Control[] children)
@@ -147,8 +147,8 @@ internal class MainWindow : Window
         foreach (var child in children) body.Children.Add(child);
         return new Border
         {
-            Background = B("#fbfaf5"),
-            BorderBrush = B("#c9c0ad"),
+            Background = B(Brand.Card),
+            BorderBrush = B(Brand.Line),
             BorderThickness = new Avalonia.Thickness(1),
             CornerRadius = new Avalonia.CornerRadius(3),
             Padding = new Avalonia.Thickness(26),
@@ -160,7 +160,7 @@ internal class MainWindow : Window
     private Control BuildBusyView(string text) => Card(new TextBlock
     {
         Text = text,
-        Foreground = B("#665f54"),
+        Foreground = B(Brand.Muted),
         FontSize = 14,
         HorizontalAlignment = HorizontalAlignment.Center,
         Margin = new Avalonia.Thickness(0, 40),
@@ -207,21 +207,21 @@ internal class MainWindow : Window
     private void ShowLogin(string error = "")
     {
         _accountTimer.Stop();
-        var title = new TextBlock { Text = "登录账户", FontSize = 24, FontWeight = FontWeight.Bold, Foreground = B("#101929") };
+        var title = new TextBlock { Text = "登录账户", FontSize = 24, FontWeight = FontWeight.Bold, Foreground = B(Brand.Ink) };
         var hint = new TextBlock
         {
             Text = "使用网站账户登录，登录后自动获取专属配置。",
             FontSize = 12.5,
-            Foreground = B("#665f54"),
+            Foreground = B(Brand.Muted),
             TextWrapping = TextWrapping.Wrap,
         };
         var email = new TextBox { Watermark = "账户或邮箱", FontSize = 14, MinHeight = 44 };
         var password = new TextBox { Watermark = "密码", PasswordChar = '●', FontSize = 14, MinHeight = 44 };
-        var remember = new CheckBox { Content = "记住登录 30 天", IsChecked = true, Foreground = B("#101929") };
+        var remember = new CheckBox { Content = "记住登录 30 天", IsChecked = true, Foreground = B(Brand.Ink) };
         var err = new TextBlock
         {
             Text = error,
-            Foreground = B("#b7342b"),
+            Foreground = B(Brand.Mark),
             FontSize = 12.5,
             TextWrapping = TextWrapping.Wrap,
             IsVisible = error.Length > 0,
@@ -315,12 +315,12 @@ internal class MainWindow : Window
                 _connectButton.Content = _account?.EndsAt > 0 && _account.EndsAt <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()
                     ? "订阅已到期 / 请联系续费"
                     : "请联系客服开通或续费";
-                _connectButton.Background = B("#b7342b");
+                _connectButton.Background = B(Brand.Mark);
             }
             else if (_membershipBlocked)
             {
                 _connectButton.Content = "连 接";
-                _connectButton.Background = B("#20385a");
+                _connectButton.Background = B(Brand.Accent);
             }
         }
         if (_mainStatus != null)
@@ -328,12 +328,12 @@ internal class MainWindow : Window
             if (!active)
             {
                 _mainStatus.Text = "● " + MembershipNotice();
-                _mainStatus.Foreground = B("#b7342b");
+                _mainStatus.Foreground = B(Brand.Mark);
             }
             else if (_membershipBlocked)
             {
                 _mainStatus.Text = "● 订阅已生效，可以重新连接。";
-                _mainStatus.Foreground = B("#247047");
+                _mainStatus.Foreground = B(Brand.Ok);
             }
         }
         // Remembers this result so the next call can detect the blocked-to-active transition.
@@ -368,13 +368,13 @@ internal class MainWindow : Window
                     if (_connectButton != null)
                     {
                         _connectButton.Content = "连 接";
-                        _connectButton.Background = B("#20385a");
+                        _connectButton.Background = B(Brand.Accent);
                         _connectButton.IsEnabled = true;
                     }
                     if (_mainStatus != null)
                     {
                         _mainStatus.Text = "● 高速流量已用完，连接已停止，请充值后重试。";
-                        _mainStatus.Foreground = B("#b7342b");
+                        _mainStatus.Foreground = B(Brand.Mark);
                     }
                 }
             }
@@ -454,13 +454,13 @@ internal class MainWindow : Window
             Text = _account?.plan_name ?? "",
             FontSize = 20,
             FontWeight = FontWeight.Bold,
-            Foreground = B("#101929"),
+            Foreground = B(Brand.Ink),
         };
         var expiryText = new TextBlock
         {
             Text = "有效期至 " + expiry,
             FontSize = 12.5,
-            Foreground = B("#665f54"),
+            Foreground = B(Brand.Muted),
         };
 
         Button smart = ModeChip("智能加速", "国内与局域网直连，其余走节点", "smart");
@@ -486,7 +486,7 @@ internal class MainWindow : Window
             Text = "连接模式",
             FontSize = 12,
             FontWeight = FontWeight.SemiBold,
-            Foreground = B("#665f54"),
+            Foreground = B(Brand.Muted),
         });
         panel.Children.Add(modes);
 
@@ -521,13 +521,13 @@ internal class MainWindow : Window
             Text = nodeHint,
             FontSize = 12,
             FontWeight = FontWeight.SemiBold,
-            Foreground = B("#665f54"),
+            Foreground = B(Brand.Muted),
         });
         panel.Children.Add(nodeBox);
 
         _speedBalanceText = new TextBlock
         {
-            Foreground = B("#665f54"),
+            Foreground = B(Brand.Muted),
             FontSize = 12.5,
             TextWrapping = TextWrapping.Wrap,
         };
@@ -546,7 +546,7 @@ internal class MainWindow : Window
                 if (_mainStatus != null)
                 {
                     _mainStatus.Text = "● 高速流量不足，请先在网站充值；本次不会建立连接。";
-                    _mainStatus.Foreground = B("#b7342b");
+                    _mainStatus.Foreground = B(Brand.Mark);
                 }
                 _speedSwitch.IsChecked = false;
                 return;
@@ -564,7 +564,7 @@ internal class MainWindow : Window
         var speedRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         var speedText = new StackPanel { Spacing = 4, Children =
         {
-            new TextBlock { Text = "高速线路", FontSize = 15, FontWeight = FontWeight.SemiBold, Foreground = B("#101929") },
+            new TextBlock { Text = "高速线路", FontSize = 15, FontWeight = FontWeight.SemiBold, Foreground = B(Brand.Ink) },
             _speedBalanceText,
         } };
         speedRow.Children.Add(speedText);
@@ -574,8 +574,8 @@ internal class MainWindow : Window
         Grid.SetColumn(_speedSwitch, 1);
         panel.Children.Add(new Border
         {
-            Background = B("#fbfaf5"),
-            BorderBrush = B("#c9c0ad"),
+            Background = B(Brand.Card),
+            BorderBrush = B(Brand.Line),
             BorderThickness = new Avalonia.Thickness(1),
             CornerRadius = new Avalonia.CornerRadius(12),
             Padding = new Avalonia.Thickness(16, 13),
@@ -594,13 +594,13 @@ internal class MainWindow : Window
         if (_pendingError != null)
         {
             status.Text = "● " + _pendingError;
-            status.Foreground = B("#b7342b");
+            status.Foreground = B(Brand.Mark);
             _pendingError = null;
         }
         else
         {
             status.Text = "● 未连接";
-            status.Foreground = B("#665f54");
+            status.Foreground = B(Brand.Muted);
         }
         // Kept so that the account meter, when it stops the core, unlocks what connect locked.
         _setModeEnabled = on => SetModeEnabled(smart, global, nodeBox, on);
@@ -616,9 +616,9 @@ internal class MainWindow : Window
                 _connected = false;
                 StopCore();
                 connect.Content = "连 接";
-                connect.Background = B("#20385a");
+                connect.Background = B(Brand.Accent);
                 status.Text = "● 未连接";
-                status.Foreground = B("#665f54");
+                status.Foreground = B(Brand.Muted);
                 SetModeEnabled(smart, global, nodeBox, true);
                 RefreshSpeedControls();
                 return;
@@ -626,7 +626,7 @@ internal class MainWindow : Window
             connect.IsEnabled = false;
             connect.Content = "连接中…";
             status.Text = "● 正在获取配置并启动…";
-            status.Foreground = B("#20385a");
+            status.Foreground = B(Brand.Accent);
             SetModeEnabled(smart, global, nodeBox, false);
             try
             {
@@ -634,9 +634,9 @@ internal class MainWindow : Window
                 _connected = true;
                 connect.IsEnabled = true;
                 connect.Content = "断 开";
-                connect.Background = B("#b7342b");
+                connect.Background = B(Brand.Mark);
                 status.Text = "● 已连接 · " + CurrentNodeName();
-                status.Foreground = B("#247047");
+                status.Foreground = B(Brand.Ok);
                 RefreshSpeedControls();
             }
             catch (Exception ex)
@@ -646,9 +646,9 @@ internal class MainWindow : Window
                 _connected = false;
                 connect.IsEnabled = true;
                 connect.Content = "连 接";
-                connect.Background = B("#20385a");
+                connect.Background = B(Brand.Accent);
                 status.Text = "● " + ex.Message;
-                status.Foreground = B("#b7342b");
+                status.Foreground = B(Brand.Mark);
                 SetModeEnabled(smart, global, nodeBox, true);
                 RefreshSpeedControls();
             }
@@ -660,7 +660,7 @@ internal class MainWindow : Window
             Content = "退出登录",
             Background = Brushes.Transparent,
             BorderThickness = new Avalonia.Thickness(0),
-            Foreground = B("#665f54"),
+            Foreground = B(Brand.Muted),
             FontSize = 12.5,
             Padding = new Avalonia.Thickness(4),
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -669,7 +669,7 @@ internal class MainWindow : Window
         _updateStatus = new TextBlock
         {
             Text = _availableUpdate == null ? "客户端版本 " + CurrentVersion() : "发现新版本 " + _availableUpdate.version,
-            Foreground = B(_availableUpdate == null ? "#665f54" : "#247047"),
+            Foreground = B(_availableUpdate == null ? Brand.Muted : Brand.Ok),
             FontSize = 11.5,
             TextWrapping = TextWrapping.Wrap,
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -678,9 +678,9 @@ internal class MainWindow : Window
         {
             Content = _availableUpdate == null ? "检查更新" : "更新到 " + _availableUpdate.version,
             Background = Brushes.Transparent,
-            BorderBrush = B("#c9c0ad"),
+            BorderBrush = B(Brand.Line),
             BorderThickness = new Avalonia.Thickness(1),
-            Foreground = B("#101929"),
+            Foreground = B(Brand.Ink),
             FontSize = 12.5,
             Padding = new Avalonia.Thickness(12, 7),
             HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -709,7 +709,7 @@ internal class MainWindow : Window
         panel.Children.Add(new Border
         {
             Height = 1,
-            Background = B("#c9c0ad"),
+            Background = B(Brand.Line),
             Margin = new Avalonia.Thickness(0, 4),
         });
         panel.Children.Add(status);
@@ -757,15 +757,15 @@ internal class MainWindow : Window
 
     private void StyleChip(Button chip, bool active)
     {
-        chip.Background = active ? B("#20385a") : B("#00000000");
-        chip.BorderBrush = active ? B("#20385a") : B("#c9c0ad");
-        chip.Foreground = active ? Brushes.White : B("#101929");
+        chip.Background = active ? B(Brand.Accent) : B("#00000000");
+        chip.BorderBrush = active ? B(Brand.Accent) : B(Brand.Line);
+        chip.Foreground = active ? Brushes.White : B(Brand.Ink);
     }
 
     private Button PrimaryButton(string text) => new()
     {
         Content = text,
-        Background = B("#20385a"),
+        Background = B(Brand.Accent),
         Foreground = Brushes.White,
         FontSize = 15,
         FontWeight = FontWeight.Bold,
@@ -1101,7 +1101,7 @@ internal class MainWindow : Window
                     _updateStatus.Text = _availableUpdate == null
                         ? "当前已是最新版本 " + CurrentVersion()
                         : "发现新版本 " + _availableUpdate.version + " · " + _availableUpdate.notes;
-                    _updateStatus.Foreground = B(_availableUpdate == null ? "#665f54" : "#247047");
+                    _updateStatus.Foreground = B(_availableUpdate == null ? Brand.Muted : Brand.Ok);
                 }
                 if (_updateButton != null)
                     _updateButton.Content = _availableUpdate == null
