@@ -38,7 +38,7 @@ internal class MainWindow : Window
     private Button? _updateButton;
     private TextBlock? _updateStatus;
     private bool _checkingUpdate;
-    private readonly ContentControl _host = new() { Margin = new Avalonia.Thickness(0) };
+    private readonly ContentControl _host = new() { Margin = new Thickness(0) };
     private readonly DispatcherTimer _accountTimer;
     private bool _membershipBlocked;
     private TextBlock? _speedBalanceText;
@@ -85,8 +85,8 @@ internal class MainWindow : Window
         {
             Background = B("#fff4cf"),
             BorderBrush = B("#d4bd6b"),
-            BorderThickness = new Avalonia.Thickness(0, 0, 0, 1),
-            Padding = new Avalonia.Thickness(18, 10),
+            BorderThickness = new Thickness(0, 0, 0, 1),
+            Padding = new Thickness(18, 10),
             IsVisible = false,
             Child = _notice,
         };
@@ -118,9 +118,9 @@ internal class MainWindow : Window
         {
             Width = 42,
             Height = 42,
-            CornerRadius = new Avalonia.CornerRadius(21),
+            CornerRadius = new CornerRadius(21),
             BorderBrush = B(Brand.Mark),
-            BorderThickness = new Avalonia.Thickness(2),
+            BorderThickness = new Thickness(2),
             VerticalAlignment = VerticalAlignment.Center,
             Child = new TextBlock
             {
@@ -135,7 +135,7 @@ internal class MainWindow : Window
         var labels = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 1 };
         labels.Children.Add(new TextBlock { Text = "精日机场", Foreground = Brushes.White, FontSize = 17, FontWeight = FontWeight.Bold });
         labels.Children.Add(new TextBlock { Text = "回到祖国 · ALRETOR PASSAGE", Foreground = B("#9fb0c6"), FontSize = 10, FontWeight = FontWeight.SemiBold });
-        var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 12, Margin = new Avalonia.Thickness(22, 0) };
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Margin = new Thickness(22, 0) };
         row.Children.Add(mark);
         row.Children.Add(labels);
         return new Border { Background = B(Brand.HeaderBg), Height = 78, Child = row };
@@ -149,10 +149,10 @@ internal class MainWindow : Window
         {
             Background = B(Brand.Card),
             BorderBrush = B(Brand.Line),
-            BorderThickness = new Avalonia.Thickness(1),
-            CornerRadius = new Avalonia.CornerRadius(3),
-            Padding = new Avalonia.Thickness(26),
-            Margin = new Avalonia.Thickness(24, 26, 24, 24),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(3),
+            Padding = new Thickness(26),
+            Margin = new Thickness(24, 26, 24, 24),
             Child = body,
         };
     }
@@ -163,7 +163,7 @@ internal class MainWindow : Window
         Foreground = B(Brand.Muted),
         FontSize = 14,
         HorizontalAlignment = HorizontalAlignment.Center,
-        Margin = new Avalonia.Thickness(0, 40),
+        Margin = new Thickness(0, 40),
     });
 
     private async Task InitAsync()
@@ -568,7 +568,7 @@ internal class MainWindow : Window
             _speedBalanceText,
         } };
         speedRow.Children.Add(speedText);
-        _speedSwitch.Margin = new Avalonia.Thickness(16, 0, 0, 0);
+        _speedSwitch.Margin = new Thickness(16, 0, 0, 0);
         speedRow.Children.Add(_speedSwitch);
         Grid.SetColumn(speedText, 0);
         Grid.SetColumn(_speedSwitch, 1);
@@ -576,9 +576,9 @@ internal class MainWindow : Window
         {
             Background = B(Brand.Card),
             BorderBrush = B(Brand.Line),
-            BorderThickness = new Avalonia.Thickness(1),
-            CornerRadius = new Avalonia.CornerRadius(12),
-            Padding = new Avalonia.Thickness(16, 13),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(12),
+            Padding = new Thickness(16, 13),
             Child = speedRow,
         });
 
@@ -659,10 +659,10 @@ internal class MainWindow : Window
         {
             Content = "退出登录",
             Background = Brushes.Transparent,
-            BorderThickness = new Avalonia.Thickness(0),
+            BorderThickness = new Thickness(0),
             Foreground = B(Brand.Muted),
             FontSize = 12.5,
-            Padding = new Avalonia.Thickness(4),
+            Padding = new Thickness(4),
             HorizontalAlignment = HorizontalAlignment.Center,
             Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
         };
@@ -679,10 +679,10 @@ internal class MainWindow : Window
             Content = _availableUpdate == null ? "检查更新" : "更新到 " + _availableUpdate.version,
             Background = Brushes.Transparent,
             BorderBrush = B(Brand.Line),
-            BorderThickness = new Avalonia.Thickness(1),
+            BorderThickness = new Thickness(1),
             Foreground = B(Brand.Ink),
             FontSize = 12.5,
-            Padding = new Avalonia.Thickness(12, 7),
+            Padding = new Thickness(12, 7),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
         };
@@ -710,7 +710,7 @@ internal class MainWindow : Window
         {
             Height = 1,
             Background = B(Brand.Line),
-            Margin = new Avalonia.Thickness(0, 4),
+            Margin = new Thickness(0, 4),
         });
         panel.Children.Add(status);
         panel.Children.Add(connect);
@@ -738,20 +738,20 @@ internal class MainWindow : Window
 
     private Button ModeChip(string title, string desc, string code)
     {
-        var body = new StackPanel { Spacing = 3, Margin = new Avalonia.Thickness(2) };
+        var body = new StackPanel { Spacing = 3, Margin = new Thickness(2) };
         body.Children.Add(new TextBlock { Text = title, FontSize = 15, FontWeight = FontWeight.Bold });
         body.Children.Add(new TextBlock { Text = desc, FontSize = 10.5, Opacity = 0.75, TextWrapping = TextWrapping.Wrap });
         return new Button
         {
             Content = body,
-            Margin = new Avalonia.Thickness(3),
-            Padding = new Avalonia.Thickness(14, 10),
+            Margin = new Thickness(3),
+            Padding = new Thickness(14, 10),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Left,
             VerticalContentAlignment = VerticalAlignment.Center,
-            CornerRadius = new Avalonia.CornerRadius(3),
-            BorderThickness = new Avalonia.Thickness(1),
+            CornerRadius = new CornerRadius(3),
+            BorderThickness = new Thickness(1),
         };
     }
 
@@ -772,8 +772,8 @@ internal class MainWindow : Window
         MinHeight = 50,
         HorizontalAlignment = HorizontalAlignment.Stretch,
         HorizontalContentAlignment = HorizontalAlignment.Center,
-        CornerRadius = new Avalonia.CornerRadius(3),
-        BorderThickness = new Avalonia.Thickness(0),
+        CornerRadius = new CornerRadius(3),
+        BorderThickness = new Thickness(0),
         Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
     };
 
@@ -864,7 +864,7 @@ internal class MainWindow : Window
         proc.EnableRaisingEvents = true;
         // Exited fires on a thread-pool thread, so all state and UI changes are posted to the UI
         // thread.
-        proc.Exited += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        proc.Exited += (_, _) => Dispatcher.UIThread.Post(() =>
         {
             // Ignores exits from a core this window has already replaced or stopped. StopCore
             // clears _core before killing, and the stop path clears _connected first, so a
@@ -1051,7 +1051,7 @@ internal class MainWindow : Window
             var field = emergency ? "emergency_zh" : "message_zh";
             var text = notice.TryGetProperty(field, out var value) ? value.GetString() : null;
             if (string.IsNullOrWhiteSpace(text)) text = "请查看最新服务状态。";
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            Dispatcher.UIThread.Post(() =>
             {
                 _notice.Text = "【公告】" + text;
                 _noticeBar.IsVisible = true;
@@ -1075,7 +1075,7 @@ internal class MainWindow : Window
         _checkingUpdate = true;
         // Posts to the UI thread because this also runs from InitAsync without awaiting, and the
         // controls may not exist yet. Each use is null-checked.
-        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        Dispatcher.UIThread.Post(() =>
         {
             if (_updateButton != null)
             {
@@ -1094,7 +1094,7 @@ internal class MainWindow : Window
             // Compares against the assembly version. For example, remote 1.4.0 > local 1.3.2
             // offers an update, while an equal or lower version clears any earlier offer.
             _availableUpdate = remote > local ? info : null;
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            Dispatcher.UIThread.Post(() =>
             {
                 if (_updateStatus != null)
                 {
@@ -1114,7 +1114,7 @@ internal class MainWindow : Window
             // Failures of the background startup check stay silent. Only a user-started check
             // shows the error.
             if (byUser)
-                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                Dispatcher.UIThread.Post(() =>
                 {
                     if (_updateStatus != null) _updateStatus.Text = "检查失败：" + ex.Message;
                 });
@@ -1122,7 +1122,7 @@ internal class MainWindow : Window
         finally
         {
             _checkingUpdate = false;
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            Dispatcher.UIThread.Post(() =>
             {
                 if (_updateButton != null) _updateButton.IsEnabled = true;
             });
